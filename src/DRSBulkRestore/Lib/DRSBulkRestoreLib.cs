@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
+using Cisco.Utility;
 
 namespace DRSBulkRestore.Lib
 {

@@ -165,7 +165,7 @@ namespace DRSBulkRestore.Lib
                 return 0;
             }
 
-            rsMessageParts = (ADODB.Recordset)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00000535-0000-0010-8000-00AA006D2EA4")));
+            rsMessageParts = new ADODB.Recordset();
             rsMessageParts.CursorLocation = CursorLocationEnum.adUseClient;
             rsMessageParts.Open("SELECT * FROM MessageParts", _msgDb.MessageDbConnection, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockPessimistic, -1);
 
@@ -189,6 +189,7 @@ namespace DRSBulkRestore.Lib
                 }
             }
 
+            reader.Close();
             rsMessageParts.Close();
 
             return iCount;
@@ -311,7 +312,7 @@ namespace DRSBulkRestore.Lib
             rsMessageParts.Fields["Subject"].Value = eml.Subject;
 
             strTmp = eml.GetHeaderField("X-CiscoUnity-Status");
-            if (!String.IsNullOrEmpty(strTmp) && strTmp.Equals("new", StringComparison.InvariantCulture))
+            if (!String.IsNullOrEmpty(strTmp) && strTmp.Equals("new", StringComparison.InvariantCultureIgnoreCase))
             {
                 rsMessageParts.Fields["Read"].Value = false;
             }
@@ -374,7 +375,7 @@ namespace DRSBulkRestore.Lib
                 return 0;
             }
 
-            rsMessages = (ADODB.Recordset)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00000535-0000-0010-8000-00AA006D2EA4")));
+            rsMessages = new ADODB.Recordset();
             rsMessages.CursorLocation = CursorLocationEnum.adUseClient;
             rsMessages.Open("SELECT * FROM Messages", _msgDb.MessageDbConnection, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockPessimistic, -1);
 
@@ -429,6 +430,7 @@ namespace DRSBulkRestore.Lib
             }
 
             lTotalMessages = rsMessages.RecordCount;
+            reader.Close();
             rsMessages.Close();
 
             return iCount;
@@ -459,7 +461,7 @@ namespace DRSBulkRestore.Lib
                 return 0;
             }
 
-            rsFolderItems = (ADODB.Recordset)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00000535-0000-0010-8000-00AA006D2EA4")));
+            rsFolderItems = new ADODB.Recordset();
             rsFolderItems.CursorLocation = CursorLocationEnum.adUseClient;
             rsFolderItems.Open("SELECT * FROM FolderItems", _msgDb.MessageDbConnection, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockPessimistic, -1);
 
@@ -498,6 +500,7 @@ namespace DRSBulkRestore.Lib
                 rsFolderItems.Update();
             }
 
+            reader.Close();
             rsFolderItems.Close();
 
             return iCount;
