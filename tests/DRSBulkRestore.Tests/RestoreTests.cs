@@ -16,11 +16,12 @@ namespace DRSBulkRestore.Tests
         /// <summary>The target server's SMTP stand-in: Debian's aiosmtpd with its Mailbox handler, on port 25 of pAddress.</summary>
         private sealed class SmtpServer : IDisposable
         {
-            private readonly string _maildir = Path.Combine(Path.GetTempPath(), "drs-maildir-" + Guid.NewGuid().ToString("N"));
+            private readonly string _maildir;
             private readonly Process _process;
 
-            public SmtpServer(string pAddress)
+            public SmtpServer(string pAddress, string pMaildir)
             {
+                _maildir = pMaildir;
                 _process = Process.Start(new ProcessStartInfo("/usr/bin/python3",
                     $"-m aiosmtpd -n -l {pAddress}:25 -c aiosmtpd.handlers.Mailbox {_maildir}") { UseShellExecute = false });
                 for (int i = 0; !Directory.Exists(_maildir) || !CanConnect(pAddress); i++)
@@ -51,7 +52,7 @@ namespace DRSBulkRestore.Tests
         {
             string strTarPath = CreateBackup();
             CreateInformixDatabases();
-            using (SmtpServer smtpServer = new SmtpServer("127.0.0.2"))
+            using (SmtpServer smtpServer = new SmtpServer("127.0.0.2", Path.Combine(Folder, "maildir")))
             {
                 Assert.Equal(0, Program.Main(new[] { strTarPath, "127.0.0.2" }));
 
@@ -80,7 +81,7 @@ namespace DRSBulkRestore.Tests
         {
             string strTarPath = CreateBackup();
             CreateInformixDatabases();
-            using (SmtpServer smtpServer = new SmtpServer("127.0.0.3"))
+            using (SmtpServer smtpServer = new SmtpServer("127.0.0.3", Path.Combine(Folder, "maildir")))
             {
                 Assert.Equal(0, Program.Main(new[] { strTarPath, "127.0.0.3", "--pods=1", "--messages-per-session=1" }));
 
@@ -95,7 +96,7 @@ namespace DRSBulkRestore.Tests
         {
             string strTarPath = CreateBackup("msg-3.wav");
             CreateInformixDatabases();
-            using (SmtpServer smtpServer = new SmtpServer("127.0.0.4"))
+            using (SmtpServer smtpServer = new SmtpServer("127.0.0.4", Path.Combine(Folder, "maildir")))
             {
                 MessageDbFunctions msgDb = Program.OpenBackup(strTarPath);
                 Program.CxnServer = new Cisco.Unity.Connection.ConnectionServer("127.0.0.4");
@@ -112,7 +113,7 @@ namespace DRSBulkRestore.Tests
         {
             string strTarPath = CreateBackup();
             CreateInformixDatabases();
-            using (SmtpServer smtpServer = new SmtpServer("127.0.0.5"))
+            using (SmtpServer smtpServer = new SmtpServer("127.0.0.5", Path.Combine(Folder, "maildir")))
             {
                 MessageDbFunctions msgDb = Program.OpenBackup(strTarPath);
                 Program.CxnServer = new Cisco.Unity.Connection.ConnectionServer("127.0.0.5");

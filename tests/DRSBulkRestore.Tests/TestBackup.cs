@@ -17,7 +17,7 @@ namespace DRSBulkRestore.Tests
     /// Makes DRS backup TARs and the target server's stand-in databases for the tests, and puts the
     /// program's static settings back before each test.
     /// </summary>
-    public abstract class TestBackup
+    public abstract class TestBackup : IDisposable
     {
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "drs-test-" + Guid.NewGuid().ToString("N"));
 
@@ -29,6 +29,11 @@ namespace DRSBulkRestore.Tests
             Program.NumberOfPods = 4;
             Program.MessagesPerSession = 50;
             GlobalItems.UserCancelationRequested = false;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Folder, true);
         }
 
         protected static string Header(string pFrom, string pTo, string pSubject, string pId, bool pRead, bool pUrgent, bool pPrivate) =>
