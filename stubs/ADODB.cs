@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
@@ -140,6 +141,8 @@ namespace ADODB
 
         public void MoveFirst()
         {
+            if (_rows.Count == 0)
+                throw new COMException("Either BOF or EOF is True, or the current record has been deleted.");
             _position = 0;
         }
 

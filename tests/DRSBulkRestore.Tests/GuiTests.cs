@@ -67,6 +67,10 @@ namespace DRSBulkRestore.Tests
             Assert.Equal(new object[] { "msg-2" }, Query("Data Source=" + Path.Combine(strInformix, "unitymbxdb1.db"),
                 "SELECT messageobjectid FROM tbl_gsuitemap").Select(r => r[0]));
             Assert.Empty(Query("Data Source=" + Path.Combine(strInformix, "unitymbxdb2.db"), "SELECT * FROM tbl_gsuitemap"));
+
+            // the mended backup is copied in the same run of the program
+            new GsuiteMap(new ConnectionServer("127.0.0.1"), Program.Log, CreateBackup(null, GsuiteMapLine("msg-3"))).PopulateGsuiteMappingOnTargetCnx();
+            Assert.Single(Query("Data Source=" + Path.Combine(strInformix, "unitymbxdb2.db"), "SELECT * FROM tbl_gsuitemap"));
         }
 
         [Fact]

@@ -119,7 +119,8 @@ namespace DRSBulkRestore.Tests
                 Program.CxnServer = new Cisco.Unity.Connection.ConnectionServer("127.0.0.5");
                 GlobalItems.UserCancelationRequested = true;
 
-                Assert.Equal(0, Program.RestoreMessages(strTarPath, msgDb).TotalMessagesSentToServer);
+                VoiceMessages voiceMessages = Program.RestoreMessages(strTarPath, msgDb);
+                Assert.Equal(new[] { 0, 3 }, new[] { voiceMessages.TotalMessagesSentToServer, voiceMessages.MessagesToProcess.Count });
                 Assert.Empty(smtpServer.Received);
             }
         }

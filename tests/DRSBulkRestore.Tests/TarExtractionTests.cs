@@ -32,6 +32,15 @@ namespace DRSBulkRestore.Tests
         }
 
         [Fact]
+        public void ABackupWithoutAMessageTableParsesItsPartsAndFindsNoUsers()
+        {
+            MessageDbFunctions msgDb = Program.OpenBackup(CreateBackup("tbl_message.data"));
+
+            Assert.Equal(3L, Query(msgDb.MdbConnectionString, "SELECT count(*) FROM MessageParts").Single()[0]);
+            Assert.Empty(Query(msgDb.MdbConnectionString, "SELECT * FROM Users"));
+        }
+
+        [Fact]
         public void ReusesTheExistingMessageDatabaseAndCountsIt()
         {
             string strTarPath = CreateBackup();

@@ -44,9 +44,9 @@ namespace DRSBulkRestore.Tests
 
         /// <summary>
         /// A backup of three messages: msg-1 Alice to Bob, msg-2 Carol to Bob (urgent, private, unread),
-        /// msg-3 Alice to Dave. pLeaveOutWav names a WAV file that the TAR does not hold.
+        /// msg-3 Alice to Dave. pLeaveOut names a WAV or table file that the TAR does not hold.
         /// </summary>
-        protected string CreateBackup(string pLeaveOutWav = null, params string[] pGsuiteMapLines)
+        protected string CreateBackup(string pLeaveOut = null, params string[] pGsuiteMapLines)
         {
             string[][] messages =
             {
@@ -67,28 +67,30 @@ namespace DRSBulkRestore.Tests
                 folderItem[0] = m[0]; folderItem[2] = m[4]; folderItem[13] = "mbx-" + m[0];
                 sbFolderItems.AppendLine(string.Join("|", folderItem));
 
-                // a body part record is two segments joined by a "\" line, as the unload writes it
-                string[] bodyPart = Enumerable.Repeat("", 13).ToArray();
-                bodyPart[0] = m[0]; bodyPart[4] = $"/var/opt/cisco/{m[0]}.wav";
+                // a body part record is one line, or segments joined by a "\" line as msg-1's is here
+                string[] bodyPart = Enumerable.Repeat("", 15).ToArray();
+                bodyPart[0] = m[0]; bodyPart[4] = $"/var/opt/cisco/{m[0]}.wav"; bodyPart[14] = "0";
                 bodyPart[11] = Header(m[1], m[2], m[3], m[0], m[4] == "1", m[5] == "2", m[6] == "1");
-                sbBodyParts.AppendLine(string.Join("|", bodyPart) + "|").AppendLine("\\").AppendLine("x|0|");
+                if (m[0] == "msg-1") bodyPart[13] = "\n\\\nx";
+                sbBodyParts.AppendLine(string.Join("|", bodyPart));
             }
 
             string strTarPath = Path.Combine(Folder, "2019-03-05_UNITYMBXDB1_msgs.tar");
             using (TarOutputStream tar = new TarOutputStream(File.Create(strTarPath), Encoding.UTF8))
             {
-                AddEntry(tar, "db/tbl_message.data", sbMessages.ToString());
-                AddEntry(tar, "db/tbl_folderitem.data", sbFolderItems.ToString());
-                AddEntry(tar, "db/tbl_bodypart.data", sbBodyParts.ToString());
-                AddEntry(tar, "db/tbl_gsuitemap.data", string.Join("\n", pGsuiteMapLines) + "\n");
-                foreach (string[] m in messages.Where(m => m[0] + ".wav" != pLeaveOutWav))
-                    AddEntry(tar, $"audio/{m[0]}.wav", "RIFF-WAVE-" + m[0]);
+                AddEntry(tar, "db/tbl_message.data", sbMessages.ToString(), pLeaveOut);
+                AddEntry(tar, "db/tbl_folderitem.data", sbFolderItems.ToString(), pLeaveOut);
+                AddEntry(tar, "db/tbl_bodypart.data", sbBodyParts.ToString(), pLeaveOut);
+                AddEntry(tar, "db/tbl_gsuitemap.data", string.Join("\n", pGsuiteMapLines) + "\n", pLeaveOut);
+                foreach (string[] m in messages)
+                    AddEntry(tar, $"audio/{m[0]}.wav", "RIFF-WAVE-" + m[0], pLeaveOut);
             }
             return strTarPath;
         }
 
-        private static void AddEntry(TarOutputStream pTar, string pName, string pContent)
+        private static void AddEntry(TarOutputStream pTar, string pName, string pContent, string pLeaveOut)
         {
+            if (Path.GetFileName(pName) == pLeaveOut) return;
             byte[] bytes = Encoding.UTF8.GetBytes(pContent);
             TarEntry entry = TarEntry.CreateTarEntry(pName);
             entry.Size = bytes.Length;

@@ -174,7 +174,10 @@ namespace DRSBulkRestore.Lib
                 while(_voiceMessages.MessagesToProcess.Count > 0 || !_voiceMessages.MessagesToProcess.IsAddingCompleted)
                 {
                     if ( GlobalItems.UserCancelationRequested ) 
+                    {
                         Dispose();
+                        break;
+                    }
                 
                     // This tries to get an item from the queue immediatly or waits 100 ms.  If this times out we
                     // show that we are idle and then try again on the next iteration...
@@ -243,7 +246,8 @@ namespace DRSBulkRestore.Lib
             bool iSuccess = mime.UnlockComponent("CHILKAT-UNLOCK-CODE");
             if (iSuccess != true)
             {
-                Log.Error("(error) unlocking the Chilkat MIME library in ConstructEmlFile on VoiceMessages.cs:" + _mailMan.LastErrorText, true);
+                Log.Error("(error) unlocking the Chilkat MIME library in ConstructEmlFile on VoiceMessages.cs:" + mime.LastErrorText, true);
+                mime.Dispose();
                 return false;
             }
 
@@ -254,6 +258,8 @@ namespace DRSBulkRestore.Lib
                 !System.IO.File.Exists(pMessage.PathToWavFile))
             {
                 Log.Error("(error) Path to wav file not valid in ConstructEmlFile on VoiceMessage.cs:" + pMessage.PathToWavFile, true);
+                mime.Dispose();
+                emailOut.Dispose();
                 return false;
             }
 
@@ -262,6 +268,8 @@ namespace DRSBulkRestore.Lib
             if (success == false)
             {
                 Log.Error("(error) constructing eml file in ConstructEmlFile on VoiceMessage.cs:" + mime.LastErrorText, true);
+                mime.Dispose();
+                emailOut.Dispose();
                 return false;
             }
 
@@ -275,6 +283,7 @@ namespace DRSBulkRestore.Lib
             if (success == false)
             {
                 Log.Error("(error) loading email from MIME text in ConstructEmlFile on VoiceMessages.cs:" + emailOut.LastErrorText, true);
+                emailOut.Dispose();
                 return false;
             }
 
@@ -323,7 +332,9 @@ namespace DRSBulkRestore.Lib
             
             Log.Info("    Sending message ID " + pMessage.CxNMessageId + 
                      " to addr: " + pMessage.ToSmtpAddress + " to Connection..."); 
-            return SendMailToConnectionServer(emailOut, pMessage.CxNMessageId);
+            bool wasSent = SendMailToConnectionServer(emailOut, pMessage.CxNMessageId);
+            emailOut.Dispose();
+            return wasSent;
         }
 
 
@@ -375,7 +386,7 @@ namespace DRSBulkRestore.Lib
             if (wasSuccess)
             {
                 Log.Info("        Message sent for messageid=" + pCxnMessageId);
-                _voiceMessages.TotalMessagesSentToServer++;
+                Interlocked.Increment(ref _voiceMessages.TotalMessagesSentToServer);
             }
             else
             {
@@ -387,7 +398,7 @@ namespace DRSBulkRestore.Lib
 
                 LastError = "(error) [FAILED MESSAGE] sending message to Connection:" + _mailMan.LastErrorText;
                 Log.Error(LastError);
-                _voiceMessages.TotalFailedMessages++;
+                Interlocked.Increment(ref _voiceMessages.TotalFailedMessages);
             }
 
             return wasSuccess;

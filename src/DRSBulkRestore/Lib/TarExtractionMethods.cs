@@ -173,9 +173,9 @@ namespace DRSBulkRestore.Lib
 
             int iCount = 0;
             string strCurrentRecord = "";
-            while (!reader.EndOfStream)
+            string strNextLine = reader.ReadLine();
+            while (strNextLine != null)
             {
-                string strNextLine = reader.ReadLine();
                 if (strNextLine == "\\") strNextLine = reader.ReadLine();
 
                 strCurrentRecord += strNextLine + Environment.NewLine;
@@ -185,8 +185,9 @@ namespace DRSBulkRestore.Lib
                 {
                     iCount++;
                     ProcessMessageBodyRecord(strCurrentRecord);
-                    strCurrentRecord = strPotentialProgressLine + Environment.NewLine;         // start new record with invalid line from before
+                    strCurrentRecord = "";         // the line read ahead starts the next record
                 }
+                strNextLine = strPotentialProgressLine;
             }
 
             reader.Close();
@@ -522,9 +523,11 @@ namespace DRSBulkRestore.Lib
 
             Recordset rsMessageParts = new ADODB.Recordset();
             rsMessageParts.CursorLocation = CursorLocationEnum.adUseClient;
+            rsMessages = new ADODB.Recordset();
+            rsMessages.CursorLocation = CursorLocationEnum.adUseClient;
             rsMessages.Open("SELECT * FROM Messages", _msgDb.MessageDbConnection, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockPessimistic, -1);
 
-            rsMessages.MoveFirst();
+            if (rsMessages.RecordCount > 0) rsMessages.MoveFirst();
             while (!rsMessages.EOF)
             {
                 iRecordCount++;

@@ -149,6 +149,7 @@ namespace DRSBulkRestoreGui.Lib
             {
                 // Parameters are cleared so none are left on the shared command for the next use.
                 _command.Parameters.Clear();
+                gsuitemapfile.Close();
             }
         }
 
