@@ -75,11 +75,11 @@ namespace DRSBulkRestore.Lib
             }
         }
 
-        public bool ParseTarFileForData(MessageDbFunctions _dbFunctions)
+        public bool ParseTarFileForData(MessageDbFunctions pDbFunctions)
         {
             Log.LogMethodEntry("ParseTarFileForData", this);
 
-            if (_dbFunctions == null)
+            if (pDbFunctions == null)
             {
                 Log.Error("(error) null dbFunctions instance passed to ParseTarFileforData");
                 return false;
@@ -385,8 +385,7 @@ namespace DRSBulkRestore.Lib
             int iCount = 0;
             while (!reader.EndOfStream)     // each line has a record with pipe separated pieces
             {
-                string strCurrentRecord;
-                strCurrentRecord = reader.ReadLine();
+                string strCurrentRecord = reader.ReadLine();
 
                 if (String.IsNullOrEmpty(strCurrentRecord)) continue;
 
@@ -471,8 +470,7 @@ namespace DRSBulkRestore.Lib
             int iCount = 0;
             while (!reader.EndOfStream)     // each line has a record with pipe separated pieces
             {
-                string strCurrentRecord;
-                strCurrentRecord = reader.ReadLine();
+                string strCurrentRecord = reader.ReadLine();
 
                 if (String.IsNullOrEmpty(strCurrentRecord)) continue;
 
@@ -532,7 +530,7 @@ namespace DRSBulkRestore.Lib
             {
                 iRecordCount++;
 
-                rsMessageParts.Open("SELECT ArrivalTime,ToAddress, ToAlias, ToDisplayName, FromDisplayName, sequencenumber from MessageParts WHERE MEssageObjectID='" + Convert.ToString((object)rsMessages.Fields["ObjectID"].Value).Replace("'", "''") + "' AND SequenceNumber = 0", _msgDb.MessageDbConnection, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockReadOnly);
+                rsMessageParts.Open("SELECT ArrivalTime,ToAddress, ToAlias, ToDisplayName, FromDisplayName, sequencenumber from MessageParts WHERE MEssageObjectID='" + Convert.ToString(rsMessages.Fields["ObjectID"].Value).Replace("'", "''") + "' AND SequenceNumber = 0", _msgDb.MessageDbConnection, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockReadOnly);
 
                 // handle messages deleted through Connection for which we may not have message parts (since Connection only deletes the main message record)
                 if (rsMessageParts.State != (int)ObjectStateEnum.adStateOpen || rsMessageParts.RecordCount < 1)
