@@ -63,8 +63,8 @@ namespace DRSBulkRestoreGui.Lib
             // its bare name below.
             tarinBitsRecover.UntarDiscardPaths = true;
             tarinBitsRecover.UntarMatchPattern = "*tbl_gsuitemap.data";
-            int success = tarinBitsRecover.Untar(_pathToTarFile);
-            if (success < 1)
+            int filesExtracted = tarinBitsRecover.Untar(_pathToTarFile);
+            if (filesExtracted < 1)
             {
                 Log.Error("No tbl_gsuitemap.data file found in that TAR file - make sure you select a TAR file created for message backups by the DRS process.", true, true);
                 return;
@@ -73,10 +73,8 @@ namespace DRSBulkRestoreGui.Lib
             IfxCommand _command = new IfxCommand();
             _command.Connection = _connectionServer.CxnDbConnection;
             IfxTransaction txn = _connectionServer.CxnDbConnection.BeginTransaction();
-            _command.Connection = _connectionServer.CxnDbConnection;
             _command.Transaction = txn;
             _command.CommandTimeout = 4000;
-            string schema = _connectionServer.CxnDbConnection.Database;
             string mailboxObjectId = null;
             string folderObjectId = null;
             try
@@ -98,7 +96,7 @@ namespace DRSBulkRestoreGui.Lib
                         {
                             // A message not found in any mailstore on the target is silently
                             // skipped.
-                            List<string> dbRsultDataSet = getIdsAndMailboxName(arraytbl_gsuitemap[0].ToString(), _command);
+                            List<string> dbRsultDataSet = getIdsAndMailboxName(arraytbl_gsuitemap[0], _command);
                             if ((dbRsultDataSet != null) && (dbRsultDataSet.Count != 0))
                             {
                                 mailboxObjectId = dbRsultDataSet[0];
@@ -106,11 +104,11 @@ namespace DRSBulkRestoreGui.Lib
                                 // Rows whose messageobjectid is already mapped are skipped, so
                                 // running the restore again adds no duplicates.
                                 _command.CommandText = "SELECT * from " + _messageDbName + ":tbl_gsuitemap where messageobjectid = ?";
-                                _connectionServer.DatabaseFunctions.addParametertoCommand(_command, arraytbl_gsuitemap[0].ToString());
+                                _connectionServer.DatabaseFunctions.addParametertoCommand(_command, arraytbl_gsuitemap[0]);
                                 IfxDataReader dataReader = _command.ExecuteReader();
                                 if (dataReader.HasRows)
                                 {
-                                    Log.Info("   Gsuite mapping already present in Connection for messageobjectid :" + arraytbl_gsuitemap[0].ToString(), false, true, ConsoleColor.Gray);
+                                    Log.Info("   Gsuite mapping already present in Connection for messageobjectid :" + arraytbl_gsuitemap[0], false, true, ConsoleColor.Gray);
                                     dataReader.Close();
                                     continue;
                                 }
@@ -118,17 +116,17 @@ namespace DRSBulkRestoreGui.Lib
                                 _command.CommandText = "insert into " + _messageDbName + ":tbl_gsuitemap values(?,?,?,?,?,?,?,?,?,?,?,?,?)";
                                 // Thirteen values in the table's column order. A non-numeric flag
                                 // field makes short.Parse throw, which rolls back the whole run.
-                                _connectionServer.DatabaseFunctions.addParametertoCommand(_command, arraytbl_gsuitemap[0].ToString(), mailboxObjectId,
-                                    arraytbl_gsuitemap[2].ToString(), convertDateFormatToInformix(arraytbl_gsuitemap[3].ToString()),
-                                    convertDateFormatToInformix(arraytbl_gsuitemap[4].ToString()), convertDateFormatToInformix(arraytbl_gsuitemap[5].ToString()),
+                                _connectionServer.DatabaseFunctions.addParametertoCommand(_command, arraytbl_gsuitemap[0], mailboxObjectId,
+                                    arraytbl_gsuitemap[2], convertDateFormatToInformix(arraytbl_gsuitemap[3]),
+                                    convertDateFormatToInformix(arraytbl_gsuitemap[4]), convertDateFormatToInformix(arraytbl_gsuitemap[5]),
                                     short.Parse(arraytbl_gsuitemap[6]), folderObjectId, short.Parse(arraytbl_gsuitemap[8]), short.Parse(arraytbl_gsuitemap[9]),
-                                    short.Parse(arraytbl_gsuitemap[10]), short.Parse(arraytbl_gsuitemap[11]), arraytbl_gsuitemap[12].ToString());
-                                int x = _command.ExecuteNonQuery();
+                                    short.Parse(arraytbl_gsuitemap[10]), short.Parse(arraytbl_gsuitemap[11]), arraytbl_gsuitemap[12]);
+                                int rowsInserted = _command.ExecuteNonQuery();
                                 // A failed insert is only logged here; the loop carries on and the
                                 // transaction is still committed.
-                                if (x <= 0)
+                                if (rowsInserted <= 0)
                                 {
-                                    Log.Error("Not able to restore gsuite mapping for messageobjectid : " + arraytbl_gsuitemap[0].ToString(), true, true);
+                                    Log.Error("Not able to restore gsuite mapping for messageobjectid : " + arraytbl_gsuitemap[0], true, true);
                                 }
                             }
                         }
@@ -164,7 +162,7 @@ namespace DRSBulkRestoreGui.Lib
                 DateTime.TryParse(pmdbdate, out mdbdateinlocal);
                 // Output format is "yyyy-MM-dd HH:mm:ss", e.g. "2019-03-07 14:05:09", as needed by
                 // the DATETIME parameters.
-                converteddate = (Convert.ToDateTime(mdbdateinlocal.ToString())).ToString("yyyy-MM-dd HH:mm:ss");
+                converteddate = mdbdateinlocal.ToString("yyyy-MM-dd HH:mm:ss");
             }
             catch (Exception e)
             {
@@ -179,8 +177,7 @@ namespace DRSBulkRestoreGui.Lib
         /// </summary>
         private List<string> getIdsAndMailboxName(string messageobjectid, IfxCommand _command)
         {
-            List<string> dbRsultDataSet = new List<string>();
-            dbRsultDataSet = executeGetIDQuery(messageobjectid, _command);
+            List<string> dbRsultDataSet = executeGetIDQuery(messageobjectid, _command);
             if ((dbRsultDataSet != null) && (dbRsultDataSet.Count != 0))
             {
                 return dbRsultDataSet;
@@ -203,7 +200,7 @@ namespace DRSBulkRestoreGui.Lib
             return dbRsultDataSet;
         }
 
-        private List<string> executeGetIDQuery(string pmailboxobjectid, IfxCommand _pcommand, string pmessageDbName = null)
+        private List<string> executeGetIDQuery(string pmessageobjectid, IfxCommand _pcommand, string pmessageDbName = null)
         {
             List<string> returndataset = new List<string>();
             if (pmessageDbName == null)
@@ -213,7 +210,7 @@ namespace DRSBulkRestoreGui.Lib
             // The database name is joined into the SQL text because Informix cannot take it as a
             // parameter. Only the message id is bound.
             _pcommand.CommandText = "select folderobjectid, mailboxobjectid from " + pmessageDbName + ":vw_message where messageobjectid=?";
-            _connectionServer.DatabaseFunctions.addParametertoCommand(_pcommand, pmailboxobjectid);
+            _connectionServer.DatabaseFunctions.addParametertoCommand(_pcommand, pmessageobjectid);
             IfxDataReader rdr = _pcommand.ExecuteReader();
             if (!rdr.Read())
             {
