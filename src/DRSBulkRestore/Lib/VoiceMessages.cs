@@ -63,7 +63,7 @@ namespace DRSBulkRestore.Lib
                             "FROM Messages m JOIN MessageParts p ON p.MessageObjectID = m.ObjectId AND p.SequenceNumber = 0 " +
                             "WHERE m.ToAddress IS NOT NULL", pMessageDb.MessageDbConnection, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockReadOnly);
 
-            string Text(string pName) => Convert.ToString((object)rsMessages.Fields[pName].Value);
+            string Text(string pName) => Convert.ToString(rsMessages.Fields[pName].Value);
             bool Flag(string pName)
             {
                 object value = rsMessages.Fields[pName].Value;
@@ -84,7 +84,7 @@ namespace DRSBulkRestore.Lib
                     ToDisplayName = Text("ToDisplayName"),
                     Subject = Text("Subject"),
                     CallerAni = Text("CallerANI"),
-                    ArrivalTime = Convert.ToDateTime((object)rsMessages.Fields["ArrivalTime"].Value).ToUniversalTime(),
+                    ArrivalTime = Convert.ToDateTime(rsMessages.Fields["ArrivalTime"].Value).ToUniversalTime(),
                     Read = Flag("IsRead"),
                     Urgent = Flag("priorityUrgent"),
                     Private = Flag("sensitivityPrivate"),
